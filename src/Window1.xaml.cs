@@ -5,17 +5,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
 using DiagramCreator.Diagram;
-using DiagramCreator.Diagram.Events;
-using DiagramCreator.Diagram.Arrows;
 using System.Windows;
-using DiagramCreator.Diagram.Data;
-using DiagramCreator.Diagram.Elements.Settings;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 using System.Windows.Ink;
 using DiagramCreator.Utils;
-using DiagramCreator.Utils.UIVisuals;
-using DiagramCreator.Diagram.Elements.Nodes;
 using System.Windows.Shell;
 
 namespace DiagramCreator

@@ -800,7 +800,7 @@ namespace DiagramCreator.Diagram
                 draggingNode.Height = 60;
                 ConnectNodes(parent, draggingNode);
             }
-            if (t == NODE_TYPE.DESSISION_NODE)
+            if (t == NODE_TYPE.DECISSION_NODE)
             {
                 draggingNode = new DecissionNode();
                 draggingNode.Width = 100;
