@@ -32,6 +32,7 @@ namespace DiagramCreator
             SizeChanged += Window1_SizeChanged;
 
             TabManager.Items.CurrentChanged += TabManager_Items_CurrentChanged;
+            FirstSheet.DiagramTitleChanged += new EventHandler<Utils.Events.ObjectEventArgs<string>>(CurrentSheet_DiagramTitleChanged);
         }
 
         private void TabManager_Items_CurrentChanged(object sender, EventArgs e)
@@ -190,14 +191,37 @@ namespace DiagramCreator
 
         }
         /// <summary>
-        /// The viewer is only configured here; it is not yet placed into a tab.
+        /// Puts a new sheet into a new tab, with a header like the first tab's, and selects it.
         /// </summary>
         private void AddNewSheet()
         {
             ScrollViewer viewerControl = new ScrollViewer();
             viewerControl.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
             viewerControl.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            DiagramSheet sheet = new DiagramSheet();
+            sheet.DiagramTitleChanged += new EventHandler<Utils.Events.ObjectEventArgs<string>>(CurrentSheet_DiagramTitleChanged);
+            viewerControl.Content = sheet;
 
+            StackPanel header = new StackPanel();
+            header.Orientation = Orientation.Horizontal;
+            Label label = new Label();
+            label.Content = "Diagram";
+            label.Padding = new Thickness(2);
+            header.Children.Add(label);
+            Image image = new Image();
+            image.Width = 16;
+            image.Height = 16;
+            image.Margin = new Thickness(4, 0, 0, 0);
+            image.Cursor = Cursors.Hand;
+            image.Source = GetBitmapImage("pack://application:,,,/Images/NewSheet.png");
+            image.MouseDown += new MouseButtonEventHandler(Image_MouseDown);
+            header.Children.Add(image);
+
+            TabItem tab = new TabItem();
+            tab.Header = header;
+            tab.Content = viewerControl;
+            TabManager.Items.Add(tab);
+            TabManager.SelectedItem = tab;
         }
 
         #endregion
