@@ -183,6 +183,8 @@ namespace DiagramCreator
 
         private void BtnExport_Click(object sender, RoutedEventArgs e)
         {
+            CurrentSheet.ExportToImageFile();
+            e.Handled = true;
         }
 
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)

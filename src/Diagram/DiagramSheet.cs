@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Text.RegularExpressions;
 using System.IO;
 using Microsoft.Win32;
+using System.Windows.Media.Imaging;
 
 namespace DiagramCreator.Diagram
 {
@@ -1415,8 +1416,29 @@ namespace DiagramCreator.Diagram
             return false;
         }
 
+        /// <summary>
+        /// Writes the sheet, at its actual size, as a PNG image. It is drawn through a VisualBrush,
+        /// so the scroll offset does not shift the picture.
+        /// </summary>
         public void ExportToImageFile()
         {
+            SaveFileDialog myDialog = new SaveFileDialog();
+            if (myDialog.ShowDialog() == true)
+            {
+                DrawingVisual visual = new DrawingVisual();
+                using (DrawingContext context = visual.RenderOpen())
+                {
+                    context.DrawRectangle(new VisualBrush(this), null, new Rect(0, 0, ActualWidth, ActualHeight));
+                }
+                RenderTargetBitmap bitmap = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bitmap.Render(visual);
+                PngBitmapEncoder encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                using (FileStream stream = File.Create(myDialog.FileName))
+                {
+                    encoder.Save(stream);
+                }
+            }
         }
 
         /// <summary>
