@@ -955,10 +955,10 @@ namespace DiagramCreator.Diagram
             SaveFileDialog myDialog = new SaveFileDialog();
             if (myDialog.ShowDialog() == true)
             {
-                // The Title attribute is written as a fixed text, and node texts are inserted as
-                // they are. The save flag and title change only when the dialog is confirmed.
+                // The Title attribute is the file's name, and node texts are inserted as they are.
+                // The save flag and title change only when the dialog is confirmed.
                 System.IO.File.WriteAllText(myDialog.FileName,
-                        string.Format("<Diagram Title=\"{0}\">{1}</Diagram>","TO DO", GetXmlForNodesAndConnections()));
+                        string.Format("<Diagram Title=\"{0}\">{1}</Diagram>", myDialog.SafeFileName, GetXmlForNodesAndConnections()));
                 NeedsSave = false;
                 Title = myDialog.SafeFileName;
             }
@@ -1049,7 +1049,7 @@ namespace DiagramCreator.Diagram
                 <Left>{4}</Left>                
                 <Txt>{5}</Txt>
               </{0}>", node.GetType().Name, node.Width,
-                      node.Height, node.Top, node.Left,
+                      node.Height, node.GetValue(Canvas.TopProperty), node.GetValue(Canvas.LeftProperty),
                       node.NodeTextField.Text,
                       GetID(node));
             return xmlstring;
@@ -1135,6 +1135,7 @@ namespace DiagramCreator.Diagram
 
         private void SetDiagramPropertiesFromXml(string xml)
         {
+            Title = Regex.Match(xml, "<Diagram Title=\"([^\"]*)\">").Groups[1].Value;
         }
 
         /// <summary>
@@ -1198,7 +1199,7 @@ namespace DiagramCreator.Diagram
                 string arrowContent = xml.Substring(index, endIndex - index);
                 connectionLines.Add(GetNoteLineFromXml(arrowContent));
                 sidx = index;
-                index = xml.IndexOf(NOTELINE_XML_END, sidx);
+                index = xml.IndexOf(NOTELINE_XML_BEGIN, sidx);
             }
             return connectionLines.ToArray();
         }
