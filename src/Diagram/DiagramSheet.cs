@@ -431,7 +431,7 @@ namespace DiagramCreator.Diagram
             {
                 return mTitle;
             }
-            // Private setter: the title changes only through saving, and every change raises
+            // Private setter: the title changes only through saving or opening, and every change raises
             // DiagramTitleChanged with the new value.
             private set
             {
