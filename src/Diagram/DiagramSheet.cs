@@ -48,7 +48,7 @@ namespace DiagramCreator.Diagram
         private bool NeedsSave { get; set; }
         List<GenericNode> selectedNodes = new List<GenericNode>();
         Stack<System.Windows.Input.Cursor> cursorStack = new Stack<System.Windows.Input.Cursor>();
-        private const double MIN_VERTICAL_DISTANCE = -15;
+        private const double MIN_VERTICAL_DISTANCE = 15;
         private const double MIN_HORIZONTAL_DISTANCE = 5;
         /// <summary>
         /// Gives every node the smallest left coordinate in the list. The search starts at 10000,
@@ -199,11 +199,18 @@ namespace DiagramCreator.Diagram
         /// </summary>
         private void DistributeVertically(List<GenericNode> nodes)
         {
+            if (nodes == null)
+            {
+                return;
+            }
+            if (nodes.Count == 0)
+            {
+                return;
+            }
             double verticalSpace;
             double currentY;
-            // MIN_VERTICAL_DISTANCE is negative, so this threshold is the total height minus 15
-            // for each gap. Heights 60, 60, 60 give 3*(60-15) = 135, then +15 after the
-            // subtraction below = 150.
+            // The threshold is the total height plus MIN_VERTICAL_DISTANCE for each gap. Heights
+            // 60, 60, 60 give 3*(60+15) = 225, then -15 after the subtraction below = 210.
             double nodesSummaryHeight = 0;
             foreach (GenericNode n in nodes)
             {
@@ -211,9 +218,8 @@ namespace DiagramCreator.Diagram
             }
             nodesSummaryHeight -= MIN_VERTICAL_DISTANCE;
             double currentSize = 0;
-            // Assumes at least one node: nodes[0] throws on an empty list. The comparer casts the
-            // difference of tops to int, so nodes whose tops differ by less than 1 compare as
-            // equal and keep no defined order.
+            // The comparer casts the difference of tops to int, so nodes whose tops differ by less
+            // than 1 compare as equal and keep no defined order.
             nodes.Sort((GenericNode node1, GenericNode node2) => (int)((double)node1.GetValue(Canvas.TopProperty) - (double)node2.GetValue(Canvas.TopProperty)));
             GenericNode firstNode = nodes[0];
             currentY = (double)firstNode.GetValue(Canvas.TopProperty);
@@ -221,7 +227,7 @@ namespace DiagramCreator.Diagram
             currentSize = (double)lastNode.GetValue(Canvas.TopProperty) - (double)firstNode.GetValue(Canvas.TopProperty) + lastNode.ActualHeight;
 
             // Example: tops 0, 100, 300 with height 60 give a span of 300-0+60 = 360. That is more
-            // than 150, so the space is (360-180)/2 = 90 and the new tops are 0, 150, 300.
+            // than 210, so the space is (360-180)/2 = 90 and the new tops are 0, 150, 300.
             if (currentSize > nodesSummaryHeight)
             {
                 // The divisor is at least 1, so a single node gets a space equal to the span minus
@@ -231,7 +237,7 @@ namespace DiagramCreator.Diagram
             }
             else
             {
-                // The fallback gap is negative, so the nodes overlap by 15 each.
+                // When the nodes already sit tighter than the threshold, they are packed 15 apart.
                 verticalSpace = MIN_VERTICAL_DISTANCE;
             }
             foreach (GenericNode n in nodes)
@@ -261,13 +267,13 @@ namespace DiagramCreator.Diagram
             }
             double horizontalSpace;
             double currentX;
-            // Example: widths 100, 100, 100 give 3*(100-15) - 5 = 250. Lefts 0, 150, 400 give a
-            // span of 500. Since 500 > 250, the space is (500-300)/2 = 100 and the new lefts are
+            // Example: widths 100, 100, 100 give 3*(100+5) - 5 = 310. Lefts 0, 150, 400 give a
+            // span of 500. Since 500 > 310, the space is (500-300)/2 = 100 and the new lefts are
             // 0, 200, 400.
             double nodesSummaryWidth = 0;
             foreach (GenericNode n in nodes)
             {
-                nodesSummaryWidth += (double)n.GetValue(WidthProperty) + MIN_VERTICAL_DISTANCE;
+                nodesSummaryWidth += (double)n.GetValue(WidthProperty) + MIN_HORIZONTAL_DISTANCE;
             }
             nodesSummaryWidth -= MIN_HORIZONTAL_DISTANCE;
             double currentSize = 0;
