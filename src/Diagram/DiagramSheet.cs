@@ -437,8 +437,8 @@ namespace DiagramCreator.Diagram
             {
                 return mTitle;
             }
-            // Private setter: the title changes only through saving or opening, and every change raises
-            // DiagramTitleChanged with the new value.
+            // Private setter: the title changes only through saving or opening, and every change
+            // raises DiagramTitleChanged with the new value.
             private set
             {
                 mTitle = value;
