@@ -190,6 +190,7 @@ namespace DiagramCreator
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)
         {
             AddNewSheet();
+            e.Handled = true;
 
         }
         /// <summary>

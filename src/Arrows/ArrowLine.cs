@@ -91,6 +91,7 @@ namespace DiagramCreator.Arrows
         void ArrowLine_MouseDown(object sender, MouseButtonEventArgs e)
         {
             CreateNoteNode(e.GetPosition(Sheet).X, e.GetPosition(Sheet).Y);
+            e.Handled = true;
 
         }
 

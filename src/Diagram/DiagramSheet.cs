@@ -498,6 +498,8 @@ namespace DiagramCreator.Diagram
             this.MouseMove += new MouseEventHandler(DiagramSheet_MouseMove);
             this.MouseDown += new MouseButtonEventHandler(DiagramSheet_MouseDown);
             this.MouseUp += new MouseButtonEventHandler(DiagramSheet_MouseUp);
+            // A background makes the empty area hit-testable, so presses there reach the sheet.
+            this.Background = Brushes.White;
             // Every new sheet starts with one start node. Layout hooks are attached after it is
             // created.
             createFirstElement();
@@ -607,6 +609,8 @@ namespace DiagramCreator.Diagram
             {
                 EndRectangleSelect(e.GetPosition(this).X, e.GetPosition(this).Y);
             }
+            // A release anywhere on the sheet drops a node being dragged out of a handle.
+            endDragChildNode();
         }
 
         /// <summary>
@@ -1622,8 +1626,8 @@ namespace DiagramCreator.Diagram
 
 
         /// <summary>
-        /// Loops over the live selection list. DeleteNode changes Children and the node links but
-        /// not selectedNodes.
+        /// DeleteNode changes Children and the node links but not selectedNodes, so the selection
+        /// is emptied once all its nodes are deleted.
         /// </summary>
         private void DeleteSelectedNodes()
         {
@@ -1631,6 +1635,7 @@ namespace DiagramCreator.Diagram
             {
                 DeleteNode(node);
             }
+            deselectNodes(selectedNodes);
         }
         #endregion
         public void Dispose()
