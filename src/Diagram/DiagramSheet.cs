@@ -965,7 +965,7 @@ namespace DiagramCreator.Diagram
             SaveFileDialog myDialog = new SaveFileDialog();
             if (myDialog.ShowDialog() == true)
             {
-                // The Title attribute is the file's name, and node texts are inserted as they are.
+                // The Title attribute is the file's name, and node texts are HTML-encoded.
                 // The save flag and title change only when the dialog is confirmed.
                 System.IO.File.WriteAllText(myDialog.FileName,
                         string.Format("<Diagram Title=\"{0}\">{1}</Diagram>", myDialog.SafeFileName, GetXmlForNodesAndConnections()));
@@ -1060,7 +1060,7 @@ namespace DiagramCreator.Diagram
                 <Txt>{5}</Txt>
               </{0}>", node.GetType().Name, node.Width,
                       node.Height, node.GetValue(Canvas.TopProperty), node.GetValue(Canvas.LeftProperty),
-                      node.NodeTextField.Text,
+                      System.Net.WebUtility.HtmlEncode(node.NodeTextField.Text),
                       GetID(node));
             return xmlstring;
 
@@ -1086,7 +1086,7 @@ namespace DiagramCreator.Diagram
 
         /// <summary>
         /// Offers saving only when there are connection lines and unsaved changes. The sheet is
-        /// cleared before the file dialog opens, so cancelling leaves it empty.
+        /// cleared only once a file is chosen, so cancelling leaves it as it was.
         /// </summary>
         public void LoadFromFile()
         {
@@ -1100,11 +1100,11 @@ namespace DiagramCreator.Diagram
                     }
                 }
             }
-            this.Children.Clear();
 
             OpenFileDialog myDialog = new OpenFileDialog();
             if (myDialog.ShowDialog() == true)
             {
+                this.Children.Clear();
                 // Old ID and position maps would clash with IDs from the new file, since
                 // Dictionary.Add throws on a duplicate key.
                 NodeIDs.Clear();
@@ -1382,7 +1382,7 @@ namespace DiagramCreator.Diagram
             double x = GetXmlNodeNumericValueFromXml(NodeContent, "Left");
             Point p = new Point(x, y);
             NodePositions.Add(n, p);
-            n.NodeTextField.Text = GetXmlNodeValueFromXml(NodeContent, "Txt");
+            n.NodeTextField.Text = System.Net.WebUtility.HtmlDecode(GetXmlNodeValueFromXml(NodeContent, "Txt"));
         }
 
         /// <summary>
@@ -1592,6 +1592,14 @@ namespace DiagramCreator.Diagram
             if (!(node is StartNode && Children.OfType<StartNode>().Count() == 1))
             {
                 this.Children.Remove(node);
+            }
+            // A note made by clicking an arrow is listed in that arrow's Notes, which are saved.
+            if (node is NoteNode)
+            {
+                foreach (ArrowLine arrow in Children.OfType<ArrowLine>())
+                {
+                    arrow.Notes.Remove((NoteNode)node);
+                }
             }
             if (node.ConnectionLines != null)
             {
