@@ -13,6 +13,8 @@ namespace DiagramCreator.Nodes
     public StartNode()
       : base()
     {
+      // The node is only 50 wide, so the shape area is inset evenly and the circle stays round.
+      ShapeGrid.Margin = new Thickness(ShapeGrid.Margin.Bottom);
       Ellipse e = new Ellipse();
       e.Margin = new Thickness(10);
       e.StrokeThickness = 1;

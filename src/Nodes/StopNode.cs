@@ -13,6 +13,8 @@ namespace DiagramCreator.Nodes
         /// </summary>
         public StopNode()
         {
+            // The handles are hidden, so the shape area is inset evenly and the circles stay round.
+            ShapeGrid.Margin = new Thickness(ShapeGrid.Margin.Bottom);
             NewActionNode.Visibility = Visibility.Hidden;
             NewdecissionNode.Visibility = Visibility.Hidden;
             NewNoteNode.Visibility = Visibility.Hidden;
