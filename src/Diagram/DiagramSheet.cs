@@ -349,8 +349,8 @@ namespace DiagramCreator.Diagram
         }
 
         /// <summary>
-        /// Only called after a move ends when AutoSizing is on, so the sheet grows to cover nodes
-        /// dragged past its edge.
+        /// Called after a move ends or a file is opened when AutoSizing is on, so the sheet covers
+        /// nodes past its edge.
         /// </summary>
         public void AdjustSizeToChildrenControls()
         {
@@ -609,8 +609,10 @@ namespace DiagramCreator.Diagram
             {
                 EndRectangleSelect(e.GetPosition(this).X, e.GetPosition(this).Y);
             }
-            // A release anywhere on the sheet drops a node being dragged out of a handle.
+            // A release anywhere on the sheet drops a node being dragged out of a handle and
+            // ends a move of the selected nodes.
             endDragChildNode();
+            endMoveNodes();
         }
 
         /// <summary>
@@ -1128,6 +1130,10 @@ namespace DiagramCreator.Diagram
                         foreach (GenericConnectionLine l in arrows)
                         {
                             PutConnectionIntoCurrentDiagram(l);
+                        }
+                        if (AutoSizing)
+                        {
+                            AdjustSizeToChildrenControls();
                         }
                     }
                 }
