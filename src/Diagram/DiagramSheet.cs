@@ -1087,8 +1087,8 @@ namespace DiagramCreator.Diagram
         }
 
         /// <summary>
-        /// Offers saving only when there are connection lines and unsaved changes. The sheet is
-        /// cleared only once a file is chosen, so cancelling leaves it as it was.
+        /// Offers saving only when there are connection lines and unsaved changes. The sheet and
+        /// its selection are cleared only once a file is chosen, so cancelling leaves it as it was.
         /// </summary>
         public void LoadFromFile()
         {
@@ -1107,6 +1107,7 @@ namespace DiagramCreator.Diagram
             if (myDialog.ShowDialog() == true)
             {
                 this.Children.Clear();
+                DeselectAllNodes();
                 // Old ID and position maps would clash with IDs from the new file, since
                 // Dictionary.Add throws on a duplicate key.
                 NodeIDs.Clear();
