@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using DiagramCreator.Nodes;
 using System.Windows.Media;
@@ -13,15 +12,10 @@ namespace DiagramCreator.Arrows
 
 
         /// <summary>
-        /// The angle values are computed but only the straight segment is drawn.
+        /// Draws only the straight segment, with no head.
         /// </summary>
         protected override void InternalDrawArrowGeometry(StreamGeometryContext context)
         {
-            double angle = Math.Atan2(Y1 - Y2, X1 - X2);
-            double sin = Math.Sin(angle);
-            double cos = Math.Cos(angle);
-
-
             Point start = new Point(X1, Y1);
             Point middle = new Point(X2, Y2);
 

@@ -983,9 +983,7 @@ namespace DiagramCreator.Diagram
         /// </summary>
         private string GetXmlForNodesAndConnections()
         {
-            string x = GetXmlForAllNodes();
-            string y = GetXmlForAllConnections();
-            return x + y;
+            return GetXmlForAllNodes() + GetXmlForAllConnections();
         }
 
         private string GetXmlForAllConnections()
@@ -1007,7 +1005,7 @@ namespace DiagramCreator.Diagram
                   <ParentID>{1}</ParentID>
                   <ChildID>{2}</ChildID>
                   <NotesIDs>{3}</NotesIDs>
-                  </{0}>", l.GetType().Name.ToString(),
+                  </{0}>", l.GetType().Name,
                   GetID(l.Parent), GetID(l.Child), GetCommaSeparatedNoteIDS(l));
             return xmlstring;
         }

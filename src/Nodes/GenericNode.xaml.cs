@@ -85,7 +85,7 @@ namespace DiagramCreator.Nodes
             {
                 // Children minus notes, e.g. one action child and two notes gives 3 - 2 = 1, which
                 // hides the handles.
-                if ((ChildNodes.Count - ChildNodes.OfType<DiagramCreator.Nodes.NoteNode>().Count()) > 0)
+                if ((ChildNodes.Count - ChildNodes.OfType<NoteNode>().Count()) > 0)
                 {
                     NewActionNode.Visibility = Visibility.Hidden;
                     NewdecissionNode.Visibility = Visibility.Hidden;
@@ -610,8 +610,7 @@ namespace DiagramCreator.Nodes
         {
             get
             {
-                double left1 = (double)this.GetValue(Canvas.LeftProperty);
-                return left1 + ShapeGrid.Margin.Left;
+                return (double)this.GetValue(Canvas.LeftProperty) + ShapeGrid.Margin.Left;
             }
         }
 
@@ -631,8 +630,7 @@ namespace DiagramCreator.Nodes
         {
             get
             {
-                double top1 = (double)this.GetValue(Canvas.TopProperty);
-                return top1 + ShapeGrid.Margin.Top;
+                return (double)this.GetValue(Canvas.TopProperty) + ShapeGrid.Margin.Top;
             }
         }
 
