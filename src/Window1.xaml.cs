@@ -47,9 +47,9 @@ namespace DiagramCreator
             if (CurrentTabItem != null)
             {
                 //the first children is label
-                var temp = CurrentTabItem.Header as StackPanel;
+                var header = CurrentTabItem.Header as StackPanel;
 
-                Label label = temp.Children.OfType<Label>().First();
+                Label label = header.Children.OfType<Label>().First();
                 label.Content = e.Argument;
             }
         }

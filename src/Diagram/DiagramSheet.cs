@@ -82,17 +82,17 @@ namespace DiagramCreator.Diagram
         /// </summary>
         private void AlignRight(List<GenericNode> nodes)
         {
-            double maxLeft = 0;
+            double maxRight = 0;
             foreach (GenericNode node in nodes)
             {
-                if (maxLeft <= (double)node.GetValue(Canvas.LeftProperty) + (double)node.GetValue(WidthProperty))
+                if (maxRight <= (double)node.GetValue(Canvas.LeftProperty) + (double)node.GetValue(WidthProperty))
                 {
-                    maxLeft = (double)node.GetValue(Canvas.LeftProperty) + (double)node.GetValue(WidthProperty);
+                    maxRight = (double)node.GetValue(Canvas.LeftProperty) + (double)node.GetValue(WidthProperty);
                 }
             }
             foreach (GenericNode node in nodes)
             {
-                node.SetValue(Canvas.LeftProperty, maxLeft - (double)node.GetValue(WidthProperty));
+                node.SetValue(Canvas.LeftProperty, maxRight - (double)node.GetValue(WidthProperty));
                 node.UpdateConnectionLines();
             }
         }
@@ -121,18 +121,18 @@ namespace DiagramCreator.Diagram
         /// </summary>
         public void AlignBottom(List<GenericNode> nodes)
         {
-            double maxTop = 0;
+            double maxBottom = 0;
 
             foreach (GenericNode node in nodes)
             {
-                    if(maxTop<(double)node.GetValue(Canvas.TopProperty)+node.ActualHeight)
+                    if(maxBottom<(double)node.GetValue(Canvas.TopProperty)+node.ActualHeight)
                     {
-                        maxTop = (double)node.GetValue(Canvas.TopProperty) + node.ActualHeight;
+                        maxBottom = (double)node.GetValue(Canvas.TopProperty) + node.ActualHeight;
                     }
                 }
             foreach (GenericNode node in nodes)
             {
-                node.SetValue(Canvas.TopProperty, maxTop - node.ActualHeight);
+                node.SetValue(Canvas.TopProperty, maxBottom - node.ActualHeight);
                 node.UpdateConnectionLines();
             }
         }
@@ -318,23 +318,23 @@ namespace DiagramCreator.Diagram
         {
             double maxWidth = ((ScrollViewer)Parent).ActualWidth;
             double maxHeight = ((ScrollViewer)Parent).ActualHeight;
-            double currentBottomHorizontal = 0;
+            double currentEdge = 0;
             bool hasUpdated = false;
 
             foreach (FrameworkElement child in this.Children)
             {
                 // Width and Height are the explicit values. A child without them yields NaN, and
                 // comparisons with NaN are false, so such a child never grows the size.
-                currentBottomHorizontal = child.Width + (double)child.GetValue(Canvas.LeftProperty);
-                if (maxWidth < currentBottomHorizontal)
+                currentEdge = child.Width + (double)child.GetValue(Canvas.LeftProperty);
+                if (maxWidth < currentEdge)
                 {
-                    maxWidth = currentBottomHorizontal;
+                    maxWidth = currentEdge;
                     hasUpdated = true;
                 }
-                currentBottomHorizontal = child.Height + (double)child.GetValue(Canvas.TopProperty);
-                if (maxHeight < currentBottomHorizontal)
+                currentEdge = child.Height + (double)child.GetValue(Canvas.TopProperty);
+                if (maxHeight < currentEdge)
                 {
-                    maxHeight = currentBottomHorizontal;
+                    maxHeight = currentEdge;
                     hasUpdated = true;
                 }
             }

@@ -3,13 +3,13 @@ using System;
 namespace DiagramCreator.Utils.Events
 {
     /// <summary>
-    /// Generic parameter named Type shadows System.Type inside this class.
+    /// Event data carrying one value of type T.
     /// </summary>
-    public class ObjectEventArgs<Type>:EventArgs
+    public class ObjectEventArgs<T>:EventArgs
     {
-        public Type Argument { get; set; }
+        public T Argument { get; set; }
         /// <summary>
-        /// Argument starts as default(Type) until a caller sets it.
+        /// Argument starts as default(T) until a caller sets it.
         /// </summary>
         public ObjectEventArgs()
         { }
